@@ -213,6 +213,7 @@ public class BallCamMod : BaseUnityPlugin
         _labelStyle.normal.textColor = Color.white;
         _labelStyle.fontStyle = FontStyle.Bold;
         _labelStyle.fontSize = 16;
+        _labelStyle.richText = true;
 
         _outlineStyle = new GUIStyle(_labelStyle);
         _outlineStyle.normal.textColor = Color.black;

@@ -1,6 +1,7 @@
 // Stands in for Unity's immediate-mode GUI (UnityEngine.IMGUIModule): nothing is shown, GUI keeps what the
 // current OnGUI pass drew so that the host's part can show and check it.
 using System.Collections.Generic;
+using System.Text.RegularExpressions;
 
 namespace UnityEngine
 {
@@ -21,7 +22,9 @@ namespace UnityEngine
 
         public static void Label(Rect position, string text) => Labels.Add((text, position));
 
-        public static void Label(Rect position, string text, GUIStyle style) => Label(position, text);
+        // A rich-text style shows its markup as formatting, so only the text is kept; any other style shows the tags.
+        public static void Label(Rect position, string text, GUIStyle style) =>
+            Label(position, style.richText ? Regex.Replace(text, "</?[a-z]+(=[^>]*)?>", "") : text);
 
         public static Rect Window(int id, Rect clientRect, WindowFunction func, string text)
         {
@@ -58,12 +61,14 @@ namespace UnityEngine
             normal.textColor = other.normal.textColor;
             fontStyle = other.fontStyle;
             fontSize = other.fontSize;
+            richText = other.richText;
         }
 
         public TextAnchor alignment { get; set; }
         public GUIStyleState normal { get; } = new GUIStyleState();
         public FontStyle fontStyle { get; set; }
         public int fontSize { get; set; }
+        public bool richText { get; set; }
 
         public float CalcHeight(GUIContent content, float width) => content.text.Split('\n').Length * LineHeight;
     }

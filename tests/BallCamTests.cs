@@ -135,7 +135,7 @@ public class BallCamTests : IDisposable
         Assert.InRange(offset.y, -1.2f, -0.8f);
         Assert.InRange(offset.z, -0.01f, 0.01f);
         AssertFollows(_ball);
-        Assert.Equal(new[] { "<b>Ada</b>" }, LabelTexts);
+        Assert.Equal(new[] { "Ada" }, LabelTexts);
 
         _ball.linearVelocity = Vector3.zero;
         Run(1.4f);
@@ -156,7 +156,7 @@ public class BallCamTests : IDisposable
         Run(1f);
 
         AssertFollows(looseBall);
-        Assert.Equal(new[] { "<b>Spectated Ball</b>" }, LabelTexts);
+        Assert.Equal(new[] { "Spectated Ball" }, LabelTexts);
 
         Rigidbody bobsBall = Ball(new Vector3(-50f, 0f, 0f), new Vector3(0f, 0f, -5f));
         spectator.TargetBall = null;
@@ -164,7 +164,7 @@ public class BallCamTests : IDisposable
         Run(1f);
 
         AssertFollows(bobsBall);
-        Assert.Equal(new[] { "<b>Bob</b>" }, LabelTexts);
+        Assert.Equal(new[] { "Bob" }, LabelTexts);
     }
 
     [Fact]
@@ -302,11 +302,11 @@ public class BallCamTests : IDisposable
         GameManager.LocalPlayerInfo = player;
         Start();
         Run(0.2f);
-        Assert.Equal(new[] { "<b>Golfer</b>" }, LabelTexts);
+        Assert.Equal(new[] { "Golfer" }, LabelTexts);
 
         player.gameObject.AddComponent<PlayerId>();
         Run(0.2f);
-        Assert.Equal(new[] { "<b>Unknown</b>" }, LabelTexts);
+        Assert.Equal(new[] { "Unknown" }, LabelTexts);
     }
 
     [Fact]
