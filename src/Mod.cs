@@ -623,8 +623,8 @@ public class BallCamMod : BaseUnityPlugin
         _lastBallPos = ballPos;
         _hasLastBallPos = true;
 
-        Vector3 downrangeOffset = ballPos - (_stableDirection * 3.0f) + (Vector3.up * 1.2f);
-        _ballCam.transform.position = Vector3.Lerp(_ballCam.transform.position, downrangeOffset, Time.deltaTime * _smoothSpeed);
+        Vector3 followPosition = ballPos - (_stableDirection * 3.0f) + (Vector3.up * 1.2f);
+        _ballCam.transform.position = Vector3.Lerp(_ballCam.transform.position, followPosition, Time.deltaTime * _smoothSpeed);
         _ballCam.transform.LookAt(ballPos + (Vector3.up * 0.15f));
     }
 
@@ -676,20 +676,20 @@ public class BallCamMod : BaseUnityPlugin
             return;
         }
 
-        Rect screenSpotlightRect = GetPipScreenRect();
+        Rect pipScreenRect = GetPipScreenRect();
 
         if (_ballCamTexture != null && Event.current.type == EventType.Repaint) {
-            GUI.DrawTexture(screenSpotlightRect, _ballCamTexture, ScaleMode.StretchToFill, false);
+            GUI.DrawTexture(pipScreenRect, _ballCamTexture, ScaleMode.StretchToFill, false);
         }
 
         if (string.IsNullOrEmpty(_currentTargetName) || _labelStyle == null) {
             return;
         }
 
-        float labelX = screenSpotlightRect.x;
-        float labelY = screenSpotlightRect.y + 5f;
+        float labelX = pipScreenRect.x;
+        float labelY = pipScreenRect.y + 5f;
 
-        Rect labelRect = new Rect(labelX, labelY, screenSpotlightRect.width, 5f);
+        Rect labelRect = new Rect(labelX, labelY, pipScreenRect.width, 5f);
 
         string title = "<b>" + _currentTargetName + "</b>";
         float shadowOffset = 2f;
