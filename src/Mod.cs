@@ -223,10 +223,9 @@ public class BallCamMod : BaseUnityPlugin
     {
         if (info == null) return "Unknown";
 
-        Type infoType = info.GetType();
         MemberInfo playerNameMember = GetCachedMember(
             PlayerNameMemberCache,
-            infoType,
+            info.GetType(),
             PlayerNameMembers,
             InstanceMembers);
         if (playerNameMember != null)
@@ -235,10 +234,9 @@ public class BallCamMod : BaseUnityPlugin
         Component id = info.GetComponent("PlayerId");
         if (id != null)
         {
-            Type idType = id.GetType();
             MemberInfo playerIdNameMember = GetCachedMember(
                 PlayerIdNameMemberCache,
-                idType,
+                id.GetType(),
                 PlayerIdNameMembers,
                 InstanceMembers);
             if (playerIdNameMember != null)
@@ -313,12 +311,11 @@ public class BallCamMod : BaseUnityPlugin
     private Vector3 GetBallVelocity(Rigidbody rb)
     {
         if (rb == null) return Vector3.zero;
-        Type rbType = rb.GetType();
 
         // "linearVelocity" first, falling back to "velocity".
         MemberInfo member = GetCachedMember(
             BallVelocityMemberCache,
-            rbType,
+            rb.GetType(),
             BallVelocityMembers,
             PublicInstanceMembers,
             false);
@@ -686,10 +683,7 @@ public class BallCamMod : BaseUnityPlugin
             return;
         }
 
-        float labelX = pipScreenRect.x;
-        float labelY = pipScreenRect.y + 5f;
-
-        Rect labelRect = new Rect(labelX, labelY, pipScreenRect.width, 5f);
+        Rect labelRect = new Rect(pipScreenRect.x, pipScreenRect.y + 5f, pipScreenRect.width, 5f);
 
         string title = "<b>" + _currentTargetName + "</b>";
         float shadowOffset = 2f;
